@@ -2,7 +2,8 @@ namespace Dalvaro.Launcher;
 
 /// <summary>
 /// Configurazione locale del launcher: dove e' installato il client sulla
-/// macchina dell'utente.
+/// macchina dell'utente e da dove si scarica il manifest. Letta da
+/// "launcher.json" accanto all'eseguibile (vedi MainWindow).
 /// </summary>
 public sealed class LauncherConfig
 {
@@ -10,4 +11,9 @@ public sealed class LauncherConfig
     /// Empty by default.
     /// </summary>
     public string InstallPath { get; set; } = "";
+
+    /// <summary>
+    /// URL del manifest JSON. Empty by default.
+    /// </summary>
+    public string ManifestUrl { get; set; } = "";
 }
