@@ -378,7 +378,7 @@ public static class Downloader
 
     // -------- Helpers --------
 
-    private static string PercorsoLocale(string cartellaClient, string pathManifest)
+    internal static string PercorsoLocale(string cartellaClient, string pathManifest)
     {
         // An empty folder is resolved from the current directory.
         string baseCompleta = Path.GetFullPath(string.IsNullOrEmpty(cartellaClient) ? "." : cartellaClient);

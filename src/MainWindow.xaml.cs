@@ -93,9 +93,8 @@ public partial class MainWindow : Window
         await EseguiAsync(async (manifest, cartella, progresso, ct) =>
         {
             IReadOnlyList<string> nonValidi = await Downloader.VerificaIntegritaAsync(manifest, cartella, progresso, ct);
-            // I path sono gia' stati controllati da VerificaIntegritaAsync: restano nella cartella.
             foreach (string path in nonValidi)
-                File.Delete(Path.Combine(cartella, path.Replace('/', Path.DirectorySeparatorChar)));
+                File.Delete(Downloader.PercorsoLocale(cartella, path));
 
             return $"File non validi: {nonValidi.Count}. " +
                    Descrivi(await Downloader.SincronizzaAsync(manifest, cartella, progresso, ct));
