@@ -170,9 +170,10 @@ public static class Downloader
 
             long byteCorrenti = byteScaricati + byteFileCorrenteExtra;
             // Speed is measured over the interval since the last report. Two reports in the same
-            // tick give 0, not a division by zero.
+            // tick give 0, not a division by zero. A failed file or a retry takes back the partial
+            // bytes already reported: that counts as 0, not as a negative speed.
             double secondiTrascorsi = (adesso - ultimoReport).TotalSeconds;
-            long byteDaUltimoReport = byteCorrenti - byteUltimoReport;
+            long byteDaUltimoReport = Math.Max(0, byteCorrenti - byteUltimoReport);
             double velocita = secondiTrascorsi > 0 ? byteDaUltimoReport / secondiTrascorsi : 0;
 
             ultimoReport = adesso;

@@ -76,6 +76,27 @@ public sealed class DownloaderTests : IDisposable
     }
 
     [Fact]
+    public async Task SincronizzaAsync_FileFallitoDopoUnAvanzamentoNonDaVelocitaNegativa()
+    {
+        await using ServerFile server = await ServerFile.AvviaAsync();
+        byte[] contenuto = Dati(1000);
+        server.Blocca["/interrotto.dat"] = contenuto[..300];
+        server.Stallo = TimeSpan.FromMilliseconds(300);
+        var manifest = new Manifest
+        {
+            BaseUrl = server.Indirizzo,
+            Files = { new ManifestFile { Path = "interrotto.dat", Size = 1000, Sha256 = Sha(contenuto) } },
+        };
+        var progressi = new Registro();
+
+        RisultatoSincronizzazione risultato = await Downloader.SincronizzaAsync(manifest, _cartella, progressi, CancellationToken.None);
+
+        Assert.Equal(["interrotto.dat"], risultato.FileFalliti);
+        Assert.Contains(progressi, p => p.ByteScaricatiTotali == 300);
+        Assert.All(progressi, p => Assert.True(p.VelocitaBytesAlSecondo >= 0));
+    }
+
+    [Fact]
     public async Task SincronizzaAsync_RifiutaUnPathFuoriDallaCartella()
     {
         string client = Path.Combine(_cartella, "client");

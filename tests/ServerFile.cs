@@ -6,7 +6,8 @@ namespace Dalvaro.Launcher.Tests;
 
 /// <summary>
 /// File server su 127.0.0.1 per i test: serve la cartella Radice e registra ogni richiesta
-/// (path e header Range). Un path in Blocca riceve i suoi primi byte e poi nessun altro.
+/// (path e header Range). Un path in Blocca riceve i suoi primi byte e poi nessun altro: dopo
+/// Stallo la connessione cade.
 /// </summary>
 public sealed class ServerFile : IAsyncDisposable
 {
@@ -15,6 +16,7 @@ public sealed class ServerFile : IAsyncDisposable
     public string Radice { get; } = Directory.CreateTempSubdirectory("launcher-server-").FullName;
     public List<(string Path, string Range)> Richieste { get; } = new();
     public Dictionary<string, byte[]> Blocca { get; } = new();
+    public TimeSpan Stallo { get; set; } = Timeout.InfiniteTimeSpan;
     public string Indirizzo => _app.Urls.First();
 
     private ServerFile()
@@ -29,7 +31,9 @@ public sealed class ServerFile : IAsyncDisposable
             {
                 await ctx.Response.Body.WriteAsync(inizio);
                 await ctx.Response.Body.FlushAsync();
-                await Task.Delay(Timeout.Infinite, ctx.RequestAborted);
+                await Task.Delay(Stallo, ctx.RequestAborted);
+                ctx.Abort();
+                return;
             }
             await next(ctx);
         });
