@@ -124,7 +124,7 @@ public static class AutoAggiornamento
                 ArgumentList =
                 {
                     "--finalize-update",
-                    percorsoAttuale!,
+                    percorsoAttuale,
                     Environment.ProcessId.ToString(),
                 },
             });

@@ -278,7 +278,7 @@ public static class Downloader
 
         response.EnsureSuccessStatusCode();
 
-        bool risposta206 = response.StatusCode == System.Net.HttpStatusCode.PartialContent;
+        bool risposta206 = response.StatusCode == HttpStatusCode.PartialContent;
         // Append only if the server honoured the Range. A 200 response carries the whole file, and
         // appending it would corrupt the .part.
         FileMode modalitaScrittura = byteEsistenti > 0 && risposta206
